@@ -1,0 +1,29 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace SolbeRa.IFC.Common
+{
+    /// <summary>
+    /// No converter entry is shown for "set_coordinate" handling here; this class answers the
+    /// "assign_mssk_code" tag.
+    /// </summary>
+    public sealed class AssignMsskCodeCommand : FixCommand
+    {
+        public override FixCommandType Type => FixCommandType.AssignMsskCode;
+
+        [JsonPropertyName("command")]
+        public string Command => "assign_mssk_code";
+
+        [JsonPropertyName("element_uniqueid")]
+        public string ElementUniqueId { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Code and name travel as separate strings and nothing here checks that they match.
+        /// </summary>
+        [JsonPropertyName("mssk_code")]
+        public string MsskCode { get; set; } = string.Empty;
+
+        [JsonPropertyName("mssk_name")]
+        public string MsskName { get; set; } = string.Empty;
+    }
+}
