@@ -7,7 +7,7 @@ namespace Telveren.Revit.Loader
         /// <summary>
         /// None is the default value, so a fresh UpdateResult has that outcome.
         /// </summary>
-        None, NoPending, Applied, DevApplied, RejectedPending, DownloadFailed, Failed, RolledBack
+        None, NoPending, Applied, DevApplied, RejectedPending, DownloadFailed, Failed, RolledBack, NothingToDo, DeferredByTrial, AppliedAsTrial, Bootstrapped
     }
 
     public sealed class UpdateResult
