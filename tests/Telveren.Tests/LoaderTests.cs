@@ -11,57 +11,38 @@ public class LoaderTests : IDisposable
 
     private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
 
-    // Stand-in bridge for the start test: records whether the startup sentinel was armed when it ran.
-    private const string BridgeSource = @"
-using System.IO;
-namespace SolbeRa {
-public class App {
-    static string Base => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "".."", ""..""));
-    public Autodesk.Revit.UI.Result OnStartup(Autodesk.Revit.UI.UIControlledApplication a) {
-        File.WriteAllText(Path.Combine(Base, ""bridge-started""), File.Exists(Path.Combine(Base, ""startup.sentinel"")) ? ""armed"" : ""not armed"");
-        return Autodesk.Revit.UI.Result.Succeeded;
-    }
-    public Autodesk.Revit.UI.Result OnShutdown(Autodesk.Revit.UI.UIControlledApplication a) {
-        File.WriteAllText(Path.Combine(Base, ""bridge-stopped""), a.ControlledApplication.VersionNumber);
-        return Autodesk.Revit.UI.Result.Succeeded;
-    }
-}}";
-
-    private static byte[] CompileBridge()
-    {
-        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
-            .Concat(new[] { "RevitAPI.dll", "RevitAPIUI.dll" }.Select(f => Path.Combine(AppContext.BaseDirectory, f)))
-            .ToArray();
-        var result = JaltaVel.RoslynIsland.Compile(BridgeSource, references);
-        Assert.Empty((string[])result[1]);
-        return (byte[])result[0];
-    }
-
     [Fact]
-    public void HostStartsTheLoaderWhichStartsAStagedTrialAndWritesItsReceipt()
+    public void HostStartsTheLoaderWhichRecoversATrialThatNeverStartedAndStartsTheBridge()
     {
         string addins = _temp.Sub("Addins", "2026");
         foreach (string file in new[] { "TelverenLoader.dll", "TelverenLoader.addin" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(addins, file));
-        File.WriteAllBytes(Path.Combine(_temp.Sub("Addins", "2026", "active"), "SolbeRa.dll"), Bytes("legacy"));
-        Payloads.Stage(Path.Combine(addins, "pending"), ("SolbeRa.dll", CompileBridge()));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "SolbeRa.dll"), Path.Combine(_temp.Sub("Addins", "2026", "active"), "SolbeRa.dll"));
+        // A staged update whose bridge cannot even load: the start must fail with its sentinel armed.
+        Payloads.Stage(Path.Combine(addins, "pending"), ("SolbeRa.dll", Bytes("not an assembly")));
         string data = _temp.Sub("data");
+        var environment = new Dictionary<string, string> { ["XDG_DATA_HOME"] = data, ["CYRETEC_BACKEND_URL"] = "" };
 
-        var (exit, output) = Payloads.Run("RevitHost.dll", "\n",
-            new Dictionary<string, string> { ["XDG_DATA_HOME"] = data }, addins);
+        var (_, first) = Payloads.Run("RevitHost.dll", "\n", environment, addins);
+        Assert.Contains("Telveren.Revit.Loader.App OnStartup -> Failed", first);
+        string trial = UpdateLayout.ReadCurrentVersion(addins);
+        Assert.StartsWith("m-", trial);
+        Assert.True(File.Exists(UpdateLayout.StartupSentinelPath(addins)));
 
+        var (exit, second) = Payloads.Run("RevitHost.dll", "\n", environment, addins);
         Assert.Equal(0, exit);
-        Assert.Contains("Telveren.Revit.Loader.App OnStartup -> Succeeded", output);
-        Assert.Contains("Telveren.Revit.Loader.App OnShutdown -> Succeeded", output);
-        Assert.Equal("armed", File.ReadAllText(Path.Combine(addins, "bridge-started")));
-        Assert.Equal("2026", File.ReadAllText(Path.Combine(addins, "bridge-stopped")));
-        string version = UpdateLayout.ReadCurrentVersion(addins);
-        Assert.StartsWith("m-", version);
-        Assert.False(File.Exists(UpdateLayout.StartupSentinelPath(addins)));
-        string log = File.ReadAllText(Path.Combine(data, "CYRETEC", "logs", "loader-2026.log"));
+        Assert.Contains("Telveren.Revit.Loader.App OnStartup -> Succeeded", second);
+        Assert.Contains("Telveren.Revit.Loader.App OnShutdown -> Succeeded", second);
+        Assert.Null(UpdateLayout.ReadCurrentVersion(addins));
+        string logs = Path.Combine(data, "CYRETEC", "logs");
+        string log = File.ReadAllText(Path.Combine(logs, "loader-2026.log"));
+        Assert.Contains("FATAL\ttrial startup interrupted; rolled back " + trial + " -> @legacy", log);
         Assert.Contains("bridge OnStartup -> Succeeded", log);
-        Assert.Contains("LOADER_RECEIPT\tschema=1\tevent=startup_healthy\tupdate_outcome=AppliedAsTrial\tpayload_dir_id=" + version, log);
-        Assert.Contains("\tprevious=@legacy\ttrial_remaining=1\t", log);
+        Assert.Contains("LOADER_RECEIPT\tschema=1\tevent=startup_healthy\tupdate_outcome=RolledBack\tpayload_dir_id=active\t", log);
+        Assert.Contains("\tprevious=@legacy\ttrial_remaining=0\t", log);
+        string bridgeLog = File.ReadAllText(Directory.GetFiles(logs, "bridge-*.log").Single());
+        Assert.Contains("starting in Revit 2026", bridgeLog);
+        Assert.Contains("SolbeRa stopping", bridgeLog);
     }
 
     [Fact]
