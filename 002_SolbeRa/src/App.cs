@@ -3,7 +3,9 @@ using System.Threading.Tasks;
 using Autodesk.Revit.UI;
 using SolbeRa.Diagnostics;
 using SolbeRa.Execution;
+using SolbeRa.IFC.Common;
 using SolbeRa.Rendering;
+using SolbeRa.UI;
 
 namespace SolbeRa
 {
@@ -13,14 +15,20 @@ namespace SolbeRa
     /// </summary>
     public class App : IExternalApplication
     {
+        // The session's settings, read at start; the DRANEVIK panel uses them too.
+        internal static string RevitVersion { get; private set; } = "";
+        internal static string BackendUrl { get; private set; } = "";
+        internal static string DeviceToken { get; private set; } = "";
+        internal static string MachineId { get; private set; } = "";
+
         public Result OnStartup(UIControlledApplication application)
         {
             try
             {
-                string revitVersion = application.ControlledApplication.VersionNumber ?? "";
-                string backendUrl = Setting("CYRETEC_BACKEND_URL");
-                string deviceToken = Setting("CYRETEC_DEVICE_TOKEN");
-                string machineId = Environment.MachineName;
+                string revitVersion = RevitVersion = application.ControlledApplication.VersionNumber ?? "";
+                string backendUrl = BackendUrl = Setting("CYRETEC_BACKEND_URL");
+                string deviceToken = DeviceToken = Setting("CYRETEC_DEVICE_TOKEN");
+                string machineId = MachineId = Environment.MachineName;
                 BridgeLog.Info("startup", "SolbeRa " + DataExporter.BridgeVersion + " starting in Revit " + revitVersion);
 
                 // Every FATAL line also goes out live, as one crash row.
@@ -31,6 +39,12 @@ namespace SolbeRa
                 BridgeLogShipper.Start(backendUrl, revitVersion, machineId, deviceToken);
                 // The island's cold start is paid in the background, so the first real compile runs warm.
                 _ = Task.Run(RoslynIslandLoader.Warm);
+
+                IFCCommandHub.Start(message => DranevikPanel.Send(message));
+                // The buttons come last. Without them the diagnostics and the hub still serve, so a
+                // ribbon that cannot be drawn is logged FATAL and the start goes on.
+                try { IFCRibbon.Register(application); }
+                catch (Exception ex) { BridgeLog.Fatal("startup", "ribbon not registered", ex); }
                 return Result.Succeeded;
             }
             catch (Exception ex)
@@ -44,6 +58,27 @@ namespace SolbeRa
         {
             BridgeLog.Info("shutdown", "SolbeRa stopping");
             return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// The chat button's icon: a white T on a rounded blue square, drawn at the given size.
+        /// </summary>
+        internal static System.Windows.Media.Imaging.BitmapSource CreateTelverenIcon(int size)
+        {
+            var visual = new System.Windows.Media.DrawingVisual();
+            using (var dc = visual.RenderOpen())
+            {
+                var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1F, 0x4E, 0x9A));
+                dc.DrawRoundedRectangle(brush, null, new System.Windows.Rect(0, 0, size, size), size / 5.0, size / 5.0);
+                var letter = new System.Windows.Media.FormattedText("T", System.Globalization.CultureInfo.InvariantCulture,
+                    System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface("Segoe UI"), size * 0.7,
+                    System.Windows.Media.Brushes.White, 1.0);
+                dc.DrawText(letter, new System.Windows.Point((size - letter.Width) / 2, (size - letter.Height) / 2));
+            }
+            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(size, size, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            bitmap.Render(visual);
+            bitmap.Freeze();
+            return bitmap;
         }
 
         // Settings come from the environment; an unset one is empty.

@@ -9,7 +9,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using SolbeRa.IFC.Common;
-using SolbeRa.IFC.Validation;
 using Color = System.Drawing.Color;
 
 namespace SolbeRa.UI

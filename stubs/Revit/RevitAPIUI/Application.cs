@@ -1,5 +1,6 @@
 // Stand-in for the Revit API, written from this repository's callers; not the host's code.
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI;
 
@@ -11,6 +12,18 @@ public interface IExternalApplication
     Result OnShutdown(UIControlledApplication application);
 }
 
+public interface IExternalCommand
+{
+    Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+}
+
+public class ExternalCommandData
+{
+    public ExternalCommandData(UIApplication application) { Application = application; }
+
+    public UIApplication Application { get; }
+}
+
 /// <summary>What the host hands each application add-in at start and at shutdown.</summary>
 public class UIControlledApplication
 {
@@ -20,6 +33,21 @@ public class UIControlledApplication
     public UIControlledApplication(ControlledApplication application) { ControlledApplication = application; }
 
     public ControlledApplication ControlledApplication { get; }
+
+    public void CreateRibbonTab(string tabName)
+    {
+        if (Ribbon.ContainsKey(tabName)) throw new ArgumentException("The tab " + tabName + " already exists.");
+        Ribbon[tabName] = new List<RibbonPanel>();
+    }
+
+    public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+    {
+        if (!Ribbon.TryGetValue(tabName, out var panels)) throw new ArgumentException("There is no tab " + tabName + ".");
+        if (panels.Any(p => p.Name == panelName)) throw new ArgumentException("The panel " + panelName + " already exists.");
+        var panel = new RibbonPanel(panelName);
+        panels.Add(panel);
+        return panel;
+    }
 }
 
 /// <summary>The running session as a command sees it.</summary>
@@ -27,7 +55,16 @@ public class UIApplication
 {
     private readonly UIControlledApplication _controlled;
 
-    public UIApplication(UIControlledApplication controlled) { _controlled = controlled; }
+    public UIApplication(UIControlledApplication controlled, Application application)
+    {
+        _controlled = controlled;
+        Application = application;
+    }
+
+    public Application Application { get; }
+
+    /// <summary>The document in the active window; null when none is open.</summary>
+    public UIDocument ActiveUIDocument { get; set; }
 
     public List<RibbonPanel> GetRibbonPanels(Tab tab) =>
         _controlled.Ribbon.TryGetValue(tab.ToString(), out var panels) ? panels.ToList() : new List<RibbonPanel>();
@@ -35,4 +72,7 @@ public class UIApplication
 
 public class UIDocument
 {
+    public UIDocument(Document document) { Document = document; }
+
+    public Document Document { get; }
 }
