@@ -8,6 +8,7 @@ using SolbeRa.Diagnostics;
 using SolbeRa.IFC.Common;
 using SolbeRa.Rendering;
 using SolbeRa.Rpc;
+using SolbeRa.Skills;
 using SolbeRa.UI;
 
 namespace Telveren.Tests;
@@ -37,7 +38,7 @@ public class IfcTests : IDisposable
         _doc = new Document(application, "Корпус 1", Path.Combine(_temp.Sub("project"), "k1.rvt"));
         _app.ActiveUIDocument = new UIDocument(_doc);
         IFCCommandHub.Start(_toDranevik.Add);
-        _bridge = new PanelBridge("2026", "", "machine", "");
+        _bridge = new PanelBridge("2026", "", "machine", "", new SkillStorage(_temp.Sub("skills")), new SkillConfirmationService());
     }
 
     public void Dispose()
@@ -175,7 +176,7 @@ public class IfcTests : IDisposable
             Assert.Equal(Environment.Version.ToString(), version.RootElement.GetProperty("dotnet_version").GetString());
         }
 
-        foreach (string refused in new[] { "not json", "{\"type\":\"skill_rename\"}", "{\"type\":\"fix_request\",\"commands\":[{\"command\":\"delete_all\"}]}" })
+        foreach (string refused in new[] { "not json", "{\"type\":\"layout_request\"}", "{\"type\":\"fix_request\",\"commands\":[{\"command\":\"delete_all\"}]}" })
         {
             using var error = JsonDocument.Parse(_bridge.Handle(refused));
             Assert.Equal("error", error.RootElement.GetProperty("type").GetString());
@@ -187,7 +188,7 @@ public class IfcTests : IDisposable
     {
         int port = BridgeStartTests.FreePort();
         using var backend = new DiagnosticsReceiver(port, _temp.Sub("backend"));
-        var bridge = new PanelBridge("2026", "http://127.0.0.1:" + port, "machine", "token");
+        var bridge = new PanelBridge("2026", "http://127.0.0.1:" + port, "machine", "token", null, null);
 
         Assert.Null(bridge.Handle("{\"type\":\"ui_report\",\"diagnostic_id\":\"d-1\",\"kind\":\"blank-ui\",\"metadata\":{\"ready_state\":\"complete\",\"webview2\":true,\"body_children\":0,\"note\":\"<script>\",\"text_length\":2000000}}"));
         using var row = JsonDocument.Parse(BridgeStartTests.WaitFor(backend, r => r.Body.Contains("d-1")).Body);
@@ -223,7 +224,7 @@ public class IfcTests : IDisposable
     public void OnlyTheBridgesOwnUiFaultsAreSwallowedAndADisposedWebViewIsNamed()
     {
         Exception ours;
-        try { new PanelBridge(null, null, null, null).Handle(null); throw new InvalidOperationException(); }
+        try { new PanelBridge(null, null, null, null, null, null).Handle(null); throw new InvalidOperationException(); }
         catch (Exception e) { ours = e; }
         Assert.True(OwnFaultPolicy.IsOurs(ours));
         Assert.False(OwnFaultPolicy.IsOurs(new InvalidOperationException("someone else's")));

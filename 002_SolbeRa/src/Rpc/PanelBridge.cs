@@ -3,6 +3,7 @@ using System.Text.Json;
 using SolbeRa.Diagnostics;
 using SolbeRa.IFC.Common;
 using SolbeRa.Rendering;
+using SolbeRa.Skills;
 
 namespace SolbeRa.Rpc
 {
@@ -17,13 +18,18 @@ namespace SolbeRa.Rpc
         private readonly string _backendUrl;
         private readonly string _machineId;
         private readonly string _deviceToken;
+        private readonly SkillStorage _skills;
+        private readonly ISkillConfirmationService _confirmations;
 
-        internal PanelBridge(string revitVersion, string backendUrl, string machineId, string deviceToken)
+        internal PanelBridge(string revitVersion, string backendUrl, string machineId, string deviceToken,
+            SkillStorage skills, ISkillConfirmationService confirmations)
         {
             _revitVersion = revitVersion ?? "";
             _backendUrl = backendUrl ?? "";
             _machineId = machineId ?? "";
             _deviceToken = deviceToken ?? "";
+            _skills = skills;
+            _confirmations = confirmations;
         }
 
         internal string? Handle(string messageJson)
@@ -39,6 +45,7 @@ namespace SolbeRa.Rpc
                 var type = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("type", out var tag) && tag.ValueKind == JsonValueKind.String
                     ? tag.GetString() ?? ""
                     : "";
+                if (type.StartsWith("skill_", StringComparison.Ordinal)) return HandleSkill(type, root);
                 try
                 {
                     switch (type)
@@ -75,6 +82,51 @@ namespace SolbeRa.Rpc
             }
         }
 
+        /// <summary>
+        /// The skill methods of SkillBridgeMethods. A message carries the storage's parameters by
+        /// their names in snake_case; the answer carries the method's result.
+        /// </summary>
+        private string HandleSkill(string method, JsonElement message)
+        {
+            string? Text(string name) =>
+                message.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+            bool? Flag(string name) =>
+                message.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False ? value.GetBoolean() : null;
+            try
+            {
+                if (!SkillBridgeMethods.Writes.Contains(method) && !SkillBridgeMethods.ReadOnly.Contains(method))
+                    throw new SkillStorageException(SkillErrorCode.SkillUnknownOperation, "unknown skill operation " + method);
+                var key = Text("idempotency_key");
+                object result = method switch
+                {
+                    "skill_list" => _skills.List(),
+                    "skill_load" => Text("draft_id") is { Length: > 0 } draftId
+                        ? _skills.LoadDraft(draftId)
+                        : _skills.LoadPermanent(Text("trigger") ?? ""),
+                    "skill_save_draft" => _skills.SaveDraft(key, Text("source") ?? "", Text("name") ?? "", Text("description") ?? "",
+                        Text("params_hint") ?? "", Flag("destructive") ?? false, Text("draft_id")),
+                    "skill_promote" => _skills.Promote(key, Text("draft_id") ?? "", Text("trigger") ?? "", Text("category") ?? "",
+                        Text("final_code") ?? "", Text("name") ?? "", Text("description") ?? "", Text("params_hint") ?? "", Flag("destructive") ?? false),
+                    "skill_update" => _skills.Update(key, Text("skill_id") ?? "", Text("expected_current_hash") ?? "", Text("final_code") ?? "",
+                        Text("name"), Text("description"), Text("params_hint"), Flag("destructive")),
+                    "skill_delete" => _skills.DeleteToTrash(key, Text("skill_id") ?? "", Text("expected_current_hash") ?? ""),
+                    "skill_cancel_draft" => _skills.CancelDraft(key, Text("draft_id") ?? ""),
+                    // skill_confirm, the one name left: the user's decision in the confirm dialog.
+                    _ => _confirmations.Confirm(message.Deserialize<SkillConfirmRequest>()!),
+                };
+                return JsonSerializer.Serialize(new { type = method, result });
+            }
+            catch (SkillStorageException ex)
+            {
+                return Error(method, ex.Message, ex.Code);
+            }
+            catch (Exception ex)
+            {
+                BridgeLog.Warn("skill-bridge", method + " failed: " + ex.Message);
+                return Error(method, ex.Message);
+            }
+        }
+
         private static IFCCommandHub Hub() =>
             IFCCommandHub.Instance ?? throw new InvalidOperationException("the IFC hub is not started");
 
@@ -88,7 +140,7 @@ namespace SolbeRa.Rpc
 
         private static string Answer(IFCMessageBase message) => message.ToJson();
 
-        private static string Error(string requestType, string message) =>
-            JsonSerializer.Serialize(new { type = "error", request_type = requestType, message });
+        private static string Error(string requestType, string message, string? code = null) =>
+            JsonSerializer.Serialize(new { type = "error", request_type = requestType, code, message });
     }
 }

@@ -14,14 +14,14 @@ public sealed class SkillConfirmationService : ISkillConfirmationService
 {
     public SkillConfirmResult Confirm(SkillConfirmRequest request)
     {
-        // Serializing and re-parsing turns the request into a JsonElement with camelCase keys,
-        // which is the form WriteConfirmDialog takes.
+        // Serializing and re-parsing turns the request into a JsonElement with snake_case keys,
+        // the names WriteConfirmDialog reads.
         var optionsJson = JsonSerializer.Serialize(new
         {
-            operationLabel = request.OperationLabel,
+            operation_label = request.OperationLabel,
             summary = request.Summary,
-            riskLevel = request.RiskLevel,
-            targetLabel = request.TargetLabel,
+            risk_level = request.RiskLevel,
+            target_label = request.TargetLabel,
         });
         using var doc = JsonDocument.Parse(optionsJson);
         // Clone is required because doc is disposed when the method returns, and the dialog keeps

@@ -394,7 +394,7 @@ public static class SkillMetadataParser
         return "";
     }
 
-    public static SkillParseResult LoadSkill(string content, string trigger)
+    public static SkillParseResult LoadSkill(string content, string? trigger = null)
     {
         if (string.IsNullOrEmpty(content))
         {

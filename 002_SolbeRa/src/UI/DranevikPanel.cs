@@ -12,6 +12,7 @@ using Microsoft.Web.WebView2.Wpf;
 using SolbeRa.Diagnostics;
 using SolbeRa.IFC.Common;
 using SolbeRa.Rpc;
+using SolbeRa.Skills;
 
 namespace SolbeRa.UI
 {
@@ -45,7 +46,8 @@ namespace SolbeRa.UI
     internal sealed class DranevikPanel : Window
     {
         private static DranevikPanel? _current;
-        private readonly PanelBridge _bridge = new(App.RevitVersion, App.BackendUrl, App.MachineId, App.DeviceToken);
+        private readonly PanelBridge _bridge = new(App.RevitVersion, App.BackendUrl, App.MachineId, App.DeviceToken,
+            new SkillStorage(SkillStorage.DefaultRoot()), new SkillConfirmationService());
         private readonly Queue<string> _outbox = new();
         private WebView2? _webView;
         private bool _pageReady;
