@@ -15,7 +15,7 @@ internal sealed class RevitWorkHandle<T>
         TaskCreationOptions.RunContinuationsAsynchronously);
     /// <summary>
     /// Holds a RevitWorkState value as an int so Interlocked can swap it; every transition starts
-    /// only from Registered or Started.
+    /// only from Queued or Started.
     /// </summary>
     private int _state;
 
@@ -32,22 +32,22 @@ internal sealed class RevitWorkHandle<T>
     /// </summary>
     internal bool TryStart()
     {
-        // Only the first caller that sees Registered wins; a later TryStart after a cancel or
+        // Only the first caller that sees Queued wins; a later TryStart after a cancel or
         // reject returns false and Revit must not run the work.
         return Interlocked.CompareExchange(
             ref _state,
             (int)RevitWorkState.Started,
-            (int)RevitWorkState.Registered) == (int)RevitWorkState.Registered;
+            (int)RevitWorkState.Queued) == (int)RevitWorkState.Queued;
     }
 
     internal bool TryCancelBeforeStart()
     {
-        // Cancel and TryStart race on the same Registered value, so exactly one of them takes
+        // Cancel and TryStart race on the same Queued value, so exactly one of them takes
         // ownership of the result.
         if (Interlocked.CompareExchange(
                 ref _state,
-                (int)RevitWorkState.Cancelled,
-                (int)RevitWorkState.Registered) != (int)RevitWorkState.Registered)
+                (int)RevitWorkState.CancelledBeforeStart,
+                (int)RevitWorkState.Queued) != (int)RevitWorkState.Queued)
             return false;
         _completion.TrySetCanceled();
         return true;
@@ -61,8 +61,8 @@ internal sealed class RevitWorkHandle<T>
     {
         if (Interlocked.CompareExchange(
                 ref _state,
-                (int)RevitWorkState.RejectedEnvironment,
-                (int)RevitWorkState.Registered) != (int)RevitWorkState.Registered)
+                (int)RevitWorkState.RejectedBeforeStart,
+                (int)RevitWorkState.Queued) != (int)RevitWorkState.Queued)
             return false;
         _completion.TrySetResult(result);
         return true;

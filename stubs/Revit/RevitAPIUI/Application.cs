@@ -1,6 +1,7 @@
 // Stand-in for the Revit API, written from this repository's callers; not the host's code.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI;
 
@@ -59,9 +60,17 @@ public class UIApplication
     {
         _controlled = controlled;
         Application = application;
+        Session = this;
     }
 
+    /// <summary>The session the host created last; its dialogs raise DialogBoxShowing.</summary>
+    internal static UIApplication Session { get; private set; }
+
     public Application Application { get; }
+
+    public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
+
+    internal void RaiseDialogBoxShowing(DialogBoxShowingEventArgs args) => DialogBoxShowing?.Invoke(this, args);
 
     /// <summary>The document in the active window; null when none is open.</summary>
     public UIDocument ActiveUIDocument { get; set; }
@@ -75,4 +84,12 @@ public class UIDocument
     public UIDocument(Document document) { Document = document; }
 
     public Document Document { get; }
+
+    public Selection.Selection Selection { get; } = new();
+
+    public View ActiveView
+    {
+        get => Document.ActiveView;
+        set => Document.ActiveView = value;
+    }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Revit API, written from this repository's callers; not the host's code.
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB;
 
@@ -29,6 +30,8 @@ public partial class Document
     public string PathName { get; }
     public bool IsDetached { get; set; }
     public bool IsWorkshared { get; set; }
+    public bool IsFamilyDocument { get; set; }
+    public Family OwnerFamily { get; set; }
     public Settings Settings { get; }
     public BindingMap ParameterBindings { get; }
     public ProjectInfo ProjectInformation { get; }
@@ -52,12 +55,20 @@ public partial class Document
 
     public Element GetElement(string uniqueId) => _elements.FirstOrDefault(e => e.UniqueId == uniqueId);
 
-    /// <summary>Records a change; without a started transaction the change is refused.</summary>
-    internal void Changing(Action undo)
+    /// <summary>Records a change to an element; without a started transaction the change is refused.</summary>
+    internal void Changing(Action undo, ElementId changed = null)
     {
         if (OpenTransaction == null)
             throw new InvalidOperationException("Modification of the document is forbidden outside of a transaction.");
         OpenTransaction.Undo.Push(undo);
+        if (changed != null) OpenTransaction.Modified.Add(changed);
+    }
+
+    /// <summary>Posts a failure to the open transaction; it is processed when the transaction ends.</summary>
+    public void PostFailure(FailureMessage failure)
+    {
+        if (OpenTransaction == null) throw new InvalidOperationException("Failures are posted inside a transaction.");
+        OpenTransaction.Failures.Add(failure);
     }
 }
 
@@ -67,6 +78,8 @@ public class Transaction : IDisposable
 {
     private readonly Document _document;
     internal readonly Stack<Action> Undo = new();
+    internal readonly HashSet<ElementId> Modified = new();
+    internal readonly List<FailureMessage> Failures = new();
 
     public Transaction(Document document, string name)
     {
@@ -85,11 +98,28 @@ public class Transaction : IDisposable
         return Status = TransactionStatus.Started;
     }
 
+    /// <summary>
+    /// Posted failures go to the FailuresProcessing handlers first. A handler's rollback, or an
+    /// error left unresolved, rolls the transaction back; otherwise it commits and the session
+    /// hears of the changed elements.
+    /// </summary>
     public TransactionStatus Commit()
     {
         if (Status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
+        if (Failures.Count > 0)
+        {
+            var args = new FailuresProcessingEventArgs(new FailuresAccessor(Name, Failures));
+            _document.Application.RaiseFailuresProcessing(args);
+            Failures.Clear();
+            if (args.ProcessingResult == FailureProcessingResult.ProceedWithRollBack
+                || args.GetFailuresAccessor().Messages.Any(m => m.GetSeverity() >= FailureSeverity.Error))
+                return RollBack();
+        }
         _document.OpenTransaction = null;
-        return Status = TransactionStatus.Committed;
+        Status = TransactionStatus.Committed;
+        if (Modified.Count > 0)
+            _document.Application.RaiseDocumentChanged(new DocumentChangedEventArgs(_document, new List<ElementId>(), Modified.ToList(), new List<ElementId>()));
+        return Status;
     }
 
     /// <summary>Undoes every change made since Start, newest first.</summary>

@@ -45,6 +45,8 @@ public class Element
 
 public class ElementType : Element { }
 
+public class Family : Element { }
+
 public class FamilySymbol : ElementType
 {
     public string FamilyName { get; set; } = "";

@@ -121,7 +121,7 @@ public class Parameter
         if (type != StorageType) return false;
         if (IsReadOnly) throw new InvalidOperationException("The parameter " + Definition.Name + " is read-only.");
         object old = _value;
-        Element?.Document?.Changing(() => _value = old);
+        Element?.Document?.Changing(() => _value = old, Element.Id);
         _value = value;
         return true;
     }
