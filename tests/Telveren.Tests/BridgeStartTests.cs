@@ -45,7 +45,7 @@ public class BridgeStartTests : IDisposable
         "2026-12-13 10:00:00.000\t" + level + "\tabcd1234\ttest\t" + message + "\r\n";
 
     [Fact]
-    public void StartUploadsAnEarlierFatalOnceAndDeliversNewFatalsLive()
+    public async Task StartUploadsAnEarlierFatalOnceAndDeliversNewFatalsLive()
     {
         string logDir = _temp.Sub("CYRETEC", "logs");
         string earlier = Path.Combine(logDir, "bridge-" + DateTime.Now.AddDays(-1).ToString("yyyyMMdd") + ".log");
@@ -71,12 +71,12 @@ public class BridgeStartTests : IDisposable
         var live = WaitFor(backend, r => r.Body.Contains("live fault"));
         Assert.Equal("bridge-fatal", live.Headers["X-Cyretec-Kind"]);
 
-        CrashUploader.UploadPendingAsync(url, "2026", "machine").Wait();
+        await CrashUploader.UploadPendingAsync(url, "2026", "machine");
         Assert.Single(backend.Received, r => r.Body.Contains("earlier crash"));
     }
 
     [Fact]
-    public void CrashUploadShipsTheTailAndMovesItsMarkerOnlyOnceAccepted()
+    public async Task CrashUploadShipsTheTailAndMovesItsMarkerOnlyOnceAccepted()
     {
         string logDir = _temp.Sub("CYRETEC", "logs");
         string log = Path.Combine(logDir, "bridge-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
@@ -88,14 +88,14 @@ public class BridgeStartTests : IDisposable
         File.WriteAllText(old, Line("FATAL", "old crash"));
         File.SetLastWriteTime(old, DateTime.Now.AddDays(-5));
 
-        CrashUploader.UploadPendingAsync("http://127.0.0.1:" + FreePort(), "2026", "machine").Wait();
+        await CrashUploader.UploadPendingAsync("http://127.0.0.1:" + FreePort(), "2026", "machine");
         Assert.False(File.Exists(log + ".uploaded"));
         Assert.False(File.Exists(old + ".uploaded"));
 
         int port = FreePort();
         using var backend = new DiagnosticsReceiver(port, _temp.Sub("backend"));
         string url = "http://127.0.0.1:" + port;
-        CrashUploader.UploadPendingAsync(url, "2026", "machine").Wait();
+        await CrashUploader.UploadPendingAsync(url, "2026", "machine");
         using var row = JsonDocument.Parse(WaitFor(backend, r => r.Body.Contains("final crash")).Body);
         string content = row.RootElement.GetProperty("text").GetString();
         string trigger = row.RootElement.GetProperty("trigger").GetString();
@@ -109,7 +109,7 @@ public class BridgeStartTests : IDisposable
 
         // A FATAL on a line still being written is not counted until the line ends.
         File.AppendAllText(log, "2026-12-13 10:00:01.000\tFATAL\tabcd1234\ttest\thalf");
-        CrashUploader.UploadPendingAsync(url, "2026", "machine").Wait();
+        await CrashUploader.UploadPendingAsync(url, "2026", "machine");
         Assert.Equal(2, backend.Received.Count);
         Assert.Equal(text.Length.ToString(), File.ReadAllText(log + ".uploaded"));
     }

@@ -117,7 +117,7 @@ public class WorkQueueTests : IDisposable
     }
 
     [Fact]
-    public void RunOnRevitThreadReturnsTheValueAndACancelBeforeStartWithdrawsTheWork()
+    public async Task RunOnRevitThreadReturnsTheValueAndACancelBeforeStartWithdrawsTheWork()
     {
         Assert.Equal("Корпус 1", Pump(_service.RunOnRevitThreadAsync(app => app.ActiveUIDocument.Document.Title)));
 
@@ -126,14 +126,14 @@ public class WorkQueueTests : IDisposable
         var task = _service.RunAsync(Compile(SetMark("Z") + " return null;"), Session, cancellationToken: cancel.Token, onStage: stages.Add);
         for (int i = 0; i < 1000 && !stages.Contains(RevitExecutionStage.Queued); i++) Thread.Sleep(5);
         cancel.Cancel();
-        Assert.ThrowsAny<OperationCanceledException>(() => task.GetAwaiter().GetResult());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task);
         ExternalEvent.RunRaised(_app);
         Assert.Equal("A", _mark.AsString());
         Assert.Contains(RevitExecutionStage.CancelledBeforeStart, stages);
     }
 
     [Fact]
-    public void AHandleHasExactlyOneOwner()
+    public async Task AHandleHasExactlyOneOwner()
     {
         var started = new RevitWorkHandle<int>();
         Assert.Throws<InvalidOperationException>(() => started.SetResult(1));
@@ -142,7 +142,7 @@ public class WorkQueueTests : IDisposable
         Assert.False(started.TryRejectBeforeStart(0));
         Assert.True(started.TrySetResult(5));
         Assert.False(started.TrySetException(new Exception()));
-        Assert.Equal((RevitWorkState.Completed, 5), (started.State, started.Task.Result));
+        Assert.Equal((RevitWorkState.Completed, 5), (started.State, await started.Task));
 
         var cancelled = new RevitWorkHandle<int>();
         Assert.True(cancelled.TryCancelBeforeStart());
@@ -152,7 +152,7 @@ public class WorkQueueTests : IDisposable
         var rejected = new RevitWorkHandle<int>();
         Assert.True(rejected.TryRejectBeforeStart(-1));
         Assert.False(rejected.TryStart());
-        Assert.Equal((RevitWorkState.RejectedBeforeStart, -1), (rejected.State, rejected.Task.Result));
+        Assert.Equal((RevitWorkState.RejectedBeforeStart, -1), (rejected.State, await rejected.Task));
     }
 
     [Fact]
