@@ -184,9 +184,9 @@ internal sealed class CodeExecutionWorkItem : IRevitWorkItem
             Exception? thrown = null;
             ExecutionOutput? notStarted;
             var guard = new ExecDialogGuard(app);
-            app.Application.DocumentChanged += OnChanged;
             try
             {
+                app.Application.DocumentChanged += OnChanged;
                 notStarted = DurableExecutionStartGate.Invoke(_persistStartedBeforeInvoke, () =>
                 {
                     try { value = entry.Invoke(null, new object[] { app, document }); }
