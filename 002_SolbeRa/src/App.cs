@@ -25,18 +25,18 @@ namespace SolbeRa
         {
             try
             {
-                string revitVersion = RevitVersion = application.ControlledApplication.VersionNumber ?? "";
-                string backendUrl = BackendUrl = Setting("CYRETEC_BACKEND_URL");
-                string deviceToken = DeviceToken = Setting("CYRETEC_DEVICE_TOKEN");
-                string machineId = MachineId = Environment.MachineName;
-                BridgeLog.Info("startup", "SolbeRa " + DataExporter.BridgeVersion + " starting in Revit " + revitVersion);
+                RevitVersion = application.ControlledApplication.VersionNumber ?? "";
+                BackendUrl = Setting("CYRETEC_BACKEND_URL");
+                DeviceToken = Setting("CYRETEC_DEVICE_TOKEN");
+                MachineId = Environment.MachineName;
+                BridgeLog.Info("startup", "SolbeRa " + DataExporter.BridgeVersion + " starting in Revit " + RevitVersion);
 
                 // Every FATAL line also goes out live, as one crash row.
                 BridgeLog.SetFatalSink((area, text) =>
-                    _ = CrashUploader.PostImmediateAsync(backendUrl, revitVersion, machineId, "bridge-fatal", area + ": " + text, deviceToken));
+                    _ = CrashUploader.PostImmediateAsync(BackendUrl, RevitVersion, MachineId, "bridge-fatal", area + ": " + text, DeviceToken));
                 // FATAL lines left by earlier sessions; off the UI thread, as it reads the log files.
-                _ = Task.Run(() => CrashUploader.UploadPendingAsync(backendUrl, revitVersion, machineId, deviceToken));
-                BridgeLogShipper.Start(backendUrl, revitVersion, machineId, deviceToken);
+                _ = Task.Run(() => CrashUploader.UploadPendingAsync(BackendUrl, RevitVersion, MachineId, DeviceToken));
+                BridgeLogShipper.Start(BackendUrl, RevitVersion, MachineId, DeviceToken);
                 // The island's cold start is paid in the background, so the first real compile runs warm.
                 _ = Task.Run(RoslynIslandLoader.Warm);
 
