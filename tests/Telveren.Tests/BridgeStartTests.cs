@@ -59,8 +59,8 @@ public class BridgeStartTests : IDisposable
         var result = new SolbeRa.App().OnStartup(new UIControlledApplication(new ControlledApplication("2026")));
 
         Assert.Equal(Result.Succeeded, result);
-        var upload = WaitFor(backend, r => r.Body.Contains("earlier crash"));
-        Assert.Equal("/api/diagnostics/crash", upload.Route);
+        const string crash = "/api/diagnostics/crash";
+        var upload = WaitFor(backend, r => r.Route == crash && r.Body.Contains("earlier crash"));
         Assert.Equal("crash-log", upload.Headers["X-Cyretec-Kind"]);
         Assert.Equal("2026", upload.Headers["X-Cyretec-Revit-Version"]);
         Assert.Equal("Bearer device-token", upload.Headers["Authorization"]);
@@ -68,11 +68,16 @@ public class BridgeStartTests : IDisposable
         Assert.Equal(File.ReadAllText(earlier).Length.ToString(), File.ReadAllText(earlier + ".uploaded"));
 
         BridgeLog.Fatal("exec", "live fault");
-        var live = WaitFor(backend, r => r.Body.Contains("live fault"));
+        var live = WaitFor(backend, r => r.Route == crash && r.Body.Contains("live fault"));
         Assert.Equal("bridge-fatal", live.Headers["X-Cyretec-Kind"]);
+        BridgeLogShipper.Nudge();
+        var batch = WaitFor(backend, r => r.Route == "/api/diagnostics/bridge-log" && r.Body.Contains("live fault"));
+        Assert.Equal("bridge-log", batch.Headers["X-Cyretec-Kind"]);
+        using var shipped = JsonDocument.Parse(batch.Body);
+        Assert.Contains("\tFATAL\t" + BridgeLog.SessionId + "\texec\tlive fault", shipped.RootElement.GetProperty("text").GetString());
 
         await CrashUploader.UploadPendingAsync(url, "2026", "machine");
-        Assert.Single(backend.Received, r => r.Body.Contains("earlier crash"));
+        Assert.Single(backend.Received, r => r.Route == crash && r.Body.Contains("earlier crash"));
     }
 
     [Fact]
@@ -126,7 +131,7 @@ public class LogShipperTests : IDisposable
     private BridgeLogShipperCore Core() => new(_temp.Path, (file, offset, text) => { _posts.Add((file, offset, text)); return _status; });
 
     [Fact]
-    public void ShipsCompleteLinesResumesFromItsMarkerRetriesOn5xxAndStopsOn404()
+    public void ShipsCompleteLinesResumesFromItsMarkerRetriesOn5xxAndStopsOn410()
     {
         string log = Path.Combine(_temp.Path, "bridge-20261214.log");
         var core = Core();

@@ -46,6 +46,8 @@ public class SkillTests : IDisposable
         string skillId = S(entry, "skill_id");
         var loaded = Call(new { type = "skill_load", trigger = "/model.name" });
         Assert.Equal(("permanent", skillId), (S(loaded, "scope"), S(loaded, "skill_id")));
+        Assert.Equal(skillId, S(Call(new { type = "skill_load", trigger = "/Model.NAME" }), "skill_id"));
+        Assert.Equal("SKILL_VALIDATION_FAILED", S(Call(new { type = "skill_load", trigger = "model.name" }), "code"));
 
         var stale = Call(new { type = "skill_update", skill_id = skillId, expected_current_hash = new string('0', 64), final_code = "return doc.PathName;" });
         Assert.Equal("SKILL_CONFLICT", S(stale, "code"));
@@ -63,26 +65,17 @@ public class SkillTests : IDisposable
         Assert.Equal("SKILL_UNKNOWN_OPERATION", S(Call(new { type = "skill_rename" }), "code"));
     }
 
-    [Theory]
-    [InlineData("my", "missing_leading_slash")]
-    [InlineData("/", "empty")]
-    [InlineData("/..", "dot_segment")]
-    [InlineData("/a.", "trailing_dot_or_space")]
-    [InlineData("/a\\b", "path_separator")]
-    [InlineData("/a\tb", "control_chars")]
-    [InlineData("/привет", "invalid_chars")]
-    [InlineData("/Con.txt", "reserved_windows_name")]
-    [InlineData("/Stop", "reserved_command")]
-    public void TriggerNormalisationRefusesUnsafeNames(string raw, string error)
-    {
-        Assert.Equal(error, SkillMetadataParser.NormalizeTrigger(raw).Error);
-    }
-
     [Fact]
-    public void NormalisationLowercasesSafeNamesAndRefusesLongOrReservedOnes()
+    public void NormalisationLowercasesSafeNamesAndRefusesUnsafeLongOrReservedOnes()
     {
+        var refused = new Dictionary<string, string>
+        {
+            ["my"] = "missing_leading_slash", ["/"] = "empty", ["/.."] = "dot_segment", ["/a."] = "trailing_dot_or_space",
+            ["/a\\b"] = "path_separator", ["/a\tb"] = "control_chars", ["/привет"] = "invalid_chars",
+            ["/Con.txt"] = "reserved_windows_name", ["/Stop"] = "reserved_command", ["/" + new string('a', 65)] = "too_long",
+        };
+        foreach (var (raw, error) in refused) Assert.Equal(error, SkillMetadataParser.NormalizeTrigger(raw).Error);
         Assert.Equal("/my.skill-1", SkillMetadataParser.NormalizeTrigger("/My.Skill-1").Normalized);
-        Assert.Equal("too_long", SkillMetadataParser.NormalizeTrigger("/" + new string('a', 65)).Error);
         Assert.Equal("info", SkillMetadataParser.NormalizeCategory("Info").Normalized);
         Assert.Equal("reserved_category", SkillMetadataParser.NormalizeCategory("..Draft").Error);
         Assert.Equal("invalid_chars", SkillMetadataParser.NormalizeCategory("a b").Error);

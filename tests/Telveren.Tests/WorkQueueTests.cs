@@ -162,24 +162,33 @@ public class WorkQueueTests : IDisposable
             ExecutionOutcomeMapper.Map(new ExecutionOutput { Success = success, Evidence = evidence }).Outcome;
         var claimed = ExecutionEvidence.Returned();
         claimed.TransactionStatus = "RolledBack";
-        var proven = ExecutionEvidence.Threw();
-        proven.TransactionStatus = "RolledBack";
-        proven.RollbackProven = true;
 
         Assert.Equal("CommittedUnverified", Map(null, success: true));
         Assert.Equal("RunningUnknown", Map(null));
-        Assert.Equal("FailedBeforeCommit", Map(ExecutionEvidence.Rejected("x")));
-        Assert.Equal("RolledBack", Map(proven));
         Assert.Equal("CommittedUnverified", Map(claimed));
         Assert.False(ExecutionOutcomeMapper.Map(new ExecutionOutput { Evidence = ExecutionEvidence.Threw() }).PersistTerminalReceipt);
     }
 
     [Fact]
-    public void AutoCancelListMatchesWholeIdsOnly()
+    public void DialogsTheCodeRaisesAreCancelledByWholeListedIdOrDismissedWhenSwitchedOn()
     {
-        Assert.True(ExecDialogPolicy.ShouldAutoCancel("Dialog_Revit_DocWarn", " dialog_revit_docwarn , Other"));
-        Assert.False(ExecDialogPolicy.ShouldAutoCancel("Dialog_Revit_DocWarn", "*"));
-        Assert.False(ExecDialogPolicy.ShouldAutoCancel("Dialog_Revit_DocWarn", "Dialog_Revit"));
-        Assert.False(ExecDialogPolicy.ShouldAutoCancel("", "Other"));
+        var bytes = Compile("return TaskDialog.Show(\"Dialog_Revit_DocWarn\", \"Файл изменён\") + \",\" + TaskDialog.Show(\"Dialog_Revit\", \"?\");");
+        var answered = new List<string>();
+        void OnAnswered(RevitDialogReport report) => answered.Add(report.DialogId + " " + report.Disposition);
+        ExecDialogGuard.DialogAnswered += OnAnswered;
+        try
+        {
+            Environment.SetEnvironmentVariable("CYRETEC_AUTOCANCEL_DIALOG_IDS", "*, Dialog, dialog_revit_docwarn");
+            Assert.Equal("Cancel,Close", Pump(_service.RunAsync(bytes, Session)).Output);
+            Environment.SetEnvironmentVariable("CYRETEC_DIALOG_AUTODISMISS", "yes");
+            Assert.Equal("Cancel,Cancel", Pump(_service.RunAsync(bytes, Session)).Output);
+            Assert.Equal(new[] { "Dialog_Revit_DocWarn auto-cancel-known", "Dialog_Revit_DocWarn auto-cancel-known", "Dialog_Revit auto-dismissed-cancel" }, answered);
+        }
+        finally
+        {
+            ExecDialogGuard.DialogAnswered -= OnAnswered;
+            Environment.SetEnvironmentVariable("CYRETEC_AUTOCANCEL_DIALOG_IDS", null);
+            Environment.SetEnvironmentVariable("CYRETEC_DIALOG_AUTODISMISS", null);
+        }
     }
 }

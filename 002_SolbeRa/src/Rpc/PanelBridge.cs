@@ -92,6 +92,13 @@ namespace SolbeRa.Rpc
                 message.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
             bool? Flag(string name) =>
                 message.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.True or JsonValueKind.False ? value.GetBoolean() : null;
+            // The page may write a trigger in any case; the storage indexes it normalised, as Promote stores it.
+            string Trigger()
+            {
+                var trigger = SkillMetadataParser.NormalizeTrigger(Text("trigger") ?? "");
+                if (!trigger.Ok || trigger.Normalized is null) throw new SkillStorageException("SKILL_VALIDATION_FAILED", "invalid trigger: " + trigger.Error);
+                return trigger.Normalized;
+            }
             try
             {
                 if (!SkillBridgeMethods.Writes.Contains(method) && !SkillBridgeMethods.ReadOnly.Contains(method))
@@ -102,7 +109,7 @@ namespace SolbeRa.Rpc
                     "skill_list" => _skills.List(),
                     "skill_load" => Text("draft_id") is { Length: > 0 } draftId
                         ? _skills.LoadDraft(draftId)
-                        : _skills.LoadPermanent(Text("trigger") ?? ""),
+                        : _skills.LoadPermanent(Trigger()),
                     "skill_save_draft" => _skills.SaveDraft(key, Text("source") ?? "", Text("name") ?? "", Text("description") ?? "",
                         Text("params_hint") ?? "", Flag("destructive") ?? false, Text("draft_id")),
                     "skill_promote" => _skills.Promote(key, Text("draft_id") ?? "", Text("trigger") ?? "", Text("category") ?? "",

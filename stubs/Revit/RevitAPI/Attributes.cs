@@ -6,7 +6,5 @@ public enum TransactionMode { Manual = 0, ReadOnly = 1 }
 [AttributeUsage(AttributeTargets.Class)]
 public class TransactionAttribute : Attribute
 {
-    public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-
-    public TransactionMode Mode { get; }
+    public TransactionAttribute(TransactionMode mode) { }
 }

@@ -13,24 +13,20 @@ public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedO
 /// A request to run a handler on the host's thread. Raise only queues it; the host runs the
 /// queued handlers (<see cref="RunRaised"/>) when it is idle.
 /// </summary>
-public class ExternalEvent : IDisposable
+public class ExternalEvent
 {
     private static readonly Queue<ExternalEvent> Raised = new();
     private readonly IExternalEventHandler _handler;
     private bool _pending;
-    private bool _disposed;
 
     private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
 
     public static ExternalEvent Create(IExternalEventHandler handler) => new(handler ?? throw new ArgumentNullException(nameof(handler)));
 
-    public bool IsPending => _pending;
-
     public ExternalEventRequest Raise()
     {
         lock (Raised)
         {
-            if (_disposed) return ExternalEventRequest.Denied;
             if (_pending) return ExternalEventRequest.Pending;
             _pending = true;
             Raised.Enqueue(this);
@@ -53,10 +49,5 @@ public class ExternalEvent : IDisposable
             next._handler.Execute(app);
             ran++;
         }
-    }
-
-    public void Dispose()
-    {
-        lock (Raised) _disposed = true;
     }
 }

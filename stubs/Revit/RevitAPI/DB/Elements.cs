@@ -147,12 +147,6 @@ public class FilteredElementCollector : IEnumerable<Element>
         return this;
     }
 
-    public FilteredElementCollector WhereElementIsElementType()
-    {
-        _items = _items.Where(e => e is ElementType);
-        return this;
-    }
-
     public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
