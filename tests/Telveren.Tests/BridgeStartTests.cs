@@ -167,5 +167,15 @@ public class LogShipperTests : IDisposable
         Assert.Equal(ShipOutcome.Shipped, core.ShipOnce(DateTime.UtcNow));
         Assert.Equal(new[] { ("bridge-20261214.log.1", 6L, "old-2\n"), ("bridge-20261214.log", 0L, "new-1\n") }, _posts.Skip(1));
         Assert.Equal(6, BridgeLogShipperCore.ReadMarker(log + BridgeLogShipperCore.MarkerSuffix));
+
+        // A remainder longer than one pass takes ships whole over several passes, then the new file.
+        string rest = string.Concat(Enumerable.Repeat(new string('x', 1023) + "\n", 9 * 160));
+        File.AppendAllText(log, rest);
+        File.Move(log, log + ".1", true);
+        File.WriteAllText(log, "new-2\n");
+        _posts.Clear();
+        while (core.ShipOnce(DateTime.UtcNow) == ShipOutcome.Shipped) { }
+        Assert.Equal(rest, string.Concat(_posts.Where(p => p.File.EndsWith(".1")).Select(p => p.Text)));
+        Assert.Equal(("bridge-20261214.log", 0L, "new-2\n"), _posts.Last());
     }
 }

@@ -65,6 +65,7 @@ public class IfcTests : IDisposable
         var door = _doc.Add(new FamilyInstance { Symbol = symbol, LevelId = level.Id }, BuiltInCategory.OST_Doors);
         door.AddParameter(Text("МССК Код", "ЭЛ.12.34"));
         door.AddParameter(new Parameter("Доп. Кол-во", StorageType.Integer, 2));
+        door.AddParameter(Text("Наименование ЕИ по ОКЕИ", "штука"));
         door.AddParameter(new Parameter(BuiltInParameter.IFC_EXPORT_ELEMENT_AS, StorageType.String, "IfcDoor"));
         door.AddParameter(new Parameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, "Д-1"));
         _doc.Add(new DamagedElement(), BuiltInCategory.OST_Walls);
@@ -86,6 +87,7 @@ public class IfcTests : IDisposable
         Assert.Equal(("Этаж 1", 9.5, "IfcDoor"), (element.LevelName, element.LevelElevationFt, element.IfcClass));
         Assert.Equal("ЭЛ.12.34", element.RusParameters["МССК Код"]);
         Assert.Equal("2", element.RusParameters["Доп. Кол-во"]);
+        Assert.Equal("штука", element.RusParameters["Наименование ЕИ по ОКЕИ"]);
         Assert.Equal("Д-1", element.BuiltInParameters["ALL_MODEL_MARK"]);
         Assert.Equal("Skipped 1 elements due to extraction error: First sample: InvalidOperationException: element is damaged", snapshot.ExtractionWarnings);
     }

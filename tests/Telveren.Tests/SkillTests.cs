@@ -37,6 +37,8 @@ public class SkillTests : IDisposable
 
         var promoted = Call(new { type = "skill_promote", draft_id = draftId, trigger = "/Model.Name", category = "Info", final_code = "return doc.Title;", name = "Имя модели" });
         Assert.Equal("promoted", S(promoted, "verification_status"));
+        var elsewhere = new { type = "skill_promote", draft_id = draftId, trigger = "/model.name", category = "Other", final_code = "return 1;", name = "n" };
+        Assert.Equal("SKILL_CONFLICT", S(Call(elsewhere), "code"));
         Assert.Equal("SKILL_DRAFT_NOT_FOUND", S(Call(new { type = "skill_load", draft_id = draftId }), "code"));
 
         var list = Call(new { type = "skill_list" });

@@ -120,6 +120,12 @@ public class WorkQueueTests : IDisposable
     public async Task RunOnRevitThreadReturnsTheValueAndACancelBeforeStartWithdrawsTheWork()
     {
         Assert.Equal("Корпус 1", Pump(_service.RunOnRevitThreadAsync(app => app.ActiveUIDocument.Document.Title)));
+        // Unpicked work times out, also when its wait began behind another request at the gate.
+        var first = _service.RunOnRevitThreadAsync(app => 1, timeoutMs: 300);
+        var second = _service.RunOnRevitThreadAsync(app => 2, timeoutMs: 1000);
+        await Assert.ThrowsAsync<TimeoutException>(() => first);
+        await Assert.ThrowsAsync<TimeoutException>(() => second);
+        ExternalEvent.RunRaised(_app);
 
         using var cancel = new CancellationTokenSource();
         var stages = new List<RevitExecutionStage>();
@@ -181,7 +187,8 @@ public class WorkQueueTests : IDisposable
             Environment.SetEnvironmentVariable("CYRETEC_AUTOCANCEL_DIALOG_IDS", "*, Dialog, dialog_revit_docwarn");
             Assert.Equal("Cancel,Close", Pump(_service.RunAsync(bytes, Session)).Output);
             Environment.SetEnvironmentVariable("CYRETEC_DIALOG_AUTODISMISS", "yes");
-            Assert.Equal("Cancel,Cancel", Pump(_service.RunAsync(bytes, Session)).Output);
+            using (new ExecDialogGuard(_app)) // a nested guard answers each dialog once
+                Assert.Equal("Cancel,Cancel", Pump(_service.RunAsync(bytes, Session)).Output);
             Assert.Equal(new[] { "Dialog_Revit_DocWarn auto-cancel-known", "Dialog_Revit_DocWarn auto-cancel-known", "Dialog_Revit auto-dismissed-cancel" }, answered);
         }
         finally

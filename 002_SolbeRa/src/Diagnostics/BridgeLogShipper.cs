@@ -136,12 +136,15 @@ namespace SolbeRa.Diagnostics
                     // recorded fingerprint; an empty fingerprint is trusted blindly.
                     if (state.Fingerprint.Length == 0 || StartsWith(prev, state.Fingerprint))
                     {
-                        // Progress on .1 is not recorded; a transient failure here replays it next
-                        // pass from the old offset.
-                        var prevOutcome = ShipRange(prev, pos, false, _ => { });
+                        // Progress on .1 is recorded under its own fingerprint, so a transient
+                        // failure or the per-pass batch cap resumes it next pass where it stopped.
+                        var prevPos = pos;
+                        var prevOutcome = ShipRange(prev, pos, false, p => { prevPos = p; WriteState(marker, p, state.Fingerprint); });
                         if (prevOutcome == ShipOutcome.Disabled) return prevOutcome;
                         if (prevOutcome == ShipOutcome.RetryLater) return prevOutcome;
                         if (prevOutcome == ShipOutcome.Shipped) anyShipped = true;
+                        // .1 moved on but has bytes left: the live file waits until .1 is drained.
+                        if (prevPos > pos && prevPos < new FileInfo(prev).Length) continue;
                     }
                     pos = 0;
                     // The marker is reset to 0 with the new fingerprint before the live file

@@ -57,8 +57,11 @@ namespace SolbeRa.Rendering
             _app = app;
             // Only the outermost guard clears state, so an inner guard never wipes rollbacks that
             // an enclosing guard has already collected.
-            if (_ownedScopeDepth == 0) { _rolledBackLog = null; _lastTransaction = null; }
+            var outermost = _ownedScopeDepth == 0;
+            if (outermost) { _rolledBackLog = null; _lastTransaction = null; }
             _ownedScopeDepth++;
+            // The handlers are static and shared: only the outermost guard subscribes them.
+            if (!outermost) return;
             _app.DialogBoxShowing += OnDialog;
             // A failure here still leaves the dialog handler attached, so dialogs keep being
             // guarded when failure processing cannot be hooked.
@@ -301,10 +304,10 @@ namespace SolbeRa.Rendering
                 // guards always leave it null.
                 RolledBack = (log != null && log.Count > 0) ? _rolledBackLog : null;
                 _rolledBackLog = null;
+                // The outermost guard removes the handlers; inner guards never added them.
+                try { _app.DialogBoxShowing -= OnDialog; } catch { }
+                try { _app.Application.FailuresProcessing -= OnFailures; } catch { }
             }
-            // Each guard removes only its own handler registration; outer guards stay subscribed.
-            try { _app.DialogBoxShowing -= OnDialog; } catch { }
-            try { _app.Application.FailuresProcessing -= OnFailures; } catch { }
         }
     }
 }

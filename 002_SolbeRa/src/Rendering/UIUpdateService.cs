@@ -206,8 +206,19 @@ public sealed class UIUpdateService
             }
             // Actions get no late-completion handler; a result arriving after the ceiling is
             // dropped, and only its fault is observed.
-            return await AwaitWithDeadlineAsync(
-                handle, timeoutMs, subject, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                return await AwaitWithDeadlineAsync(
+                    handle, timeoutMs, subject, cancellationToken).ConfigureAwait(false);
+            }
+            catch (TaskCanceledException)
+            {
+                // Our own ceiling withdrew the unstarted work: a timeout, unless the caller cancelled.
+                cancellationToken.ThrowIfCancellationRequested();
+                throw Logged(new TimeoutException(
+                    $"Ревит не взял операцию «{subject}» из очереди за {timeoutMs} мс" +
+                    $" [{StateOfTheWait()}]"));
+            }
         }
         finally
         {

@@ -448,8 +448,8 @@ public sealed class SkillStorage
             {
                 // The existence check and the write both happen under the mutex, and allowReplace
                 // false makes File.Move fail if the target appears anyway, so two promotes of the
-                // same trigger cannot both succeed.
-                if (File.Exists(target))
+                // same trigger cannot both succeed. A trigger is unique across all categories.
+                if (File.Exists(target) || List().Skills.Any(s => s.Trigger == trig.Normalized))
                     throw new SkillStorageException("SKILL_CONFLICT", "trigger already exists: " + trig.Normalized);
                 var now = DateTimeOffset.UtcNow.ToString("O");
                 var bodyHash = SkillMetadataParser.ComputeBodyHash(finalCode);
@@ -562,6 +562,7 @@ public sealed class SkillStorage
                     Created = existingMeta.Created,
                     Updated = now,
                     Author = existingMeta.Author,
+                    TestedOn = existingMeta.TestedOn,
                     SourceKind = "revit_execute_method_body",
                     VerifiedSourceHash = bodyHash,
                 };
@@ -724,9 +725,12 @@ public sealed class SkillStorage
     private void AcquireMutex()
     {
         // The wait is limited to 10 seconds so a stuck holder in another process surfaces as a
-        // write failure rather than a hang. An abandoned mutex throws from WaitOne instead of
-        // returning false.
-        if (!_mutex.WaitOne(TimeSpan.FromSeconds(10))) throw new SkillStorageException("SKILL_WRITE_FAILED", "timed out waiting for Skills storage lock");
+        // write failure rather than a hang. An abandoned mutex throws from WaitOne, but this
+        // thread then owns it, so it counts as acquired and the caller's finally releases it.
+        bool acquired;
+        try { acquired = _mutex.WaitOne(TimeSpan.FromSeconds(10)); }
+        catch (AbandonedMutexException) { acquired = true; }
+        if (!acquired) throw new SkillStorageException("SKILL_WRITE_FAILED", "timed out waiting for Skills storage lock");
     }
 
     private void ReleaseMutex()

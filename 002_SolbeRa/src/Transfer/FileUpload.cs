@@ -715,10 +715,7 @@ namespace SolbeRa.Transfer
                 {
                     // The entry is removed only if it is still this transfer's source; a newer
                     // command for the ticket keeps its entry.
-                    if (Running.TryGetValue(command.Ticket, out CancellationTokenSource current) && ReferenceEquals(current, cancel))
-                    {
-                        Running.TryRemove(command.Ticket, out CancellationTokenSource _);
-                    }
+                    Running.TryRemove(new KeyValuePair<string, CancellationTokenSource>(command.Ticket, cancel));
                     cancel.Dispose();
                 }
                 catch { }

@@ -186,7 +186,7 @@ namespace SolbeRa.UI
         /// </summary>
         private static string GetStringProp(JsonElement element, string name, string defaultValue)
         {
-            if (element.TryGetProperty(name, out var prop) && prop.ValueKind == JsonValueKind.String)
+            if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var prop) && prop.ValueKind == JsonValueKind.String)
                 return prop.GetString() ?? defaultValue;
             return defaultValue;
         }
