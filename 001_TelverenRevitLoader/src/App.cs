@@ -123,11 +123,10 @@ namespace Telveren.Revit.Loader
 
                 var onStartup = appType.GetMethod("OnStartup",
                     new[] { typeof(Autodesk.Revit.UI.UIControlledApplication) });
-                var onShutdown = appType.GetMethod("OnShutdown",
-                    new[] { typeof(Autodesk.Revit.UI.UIControlledApplication) });
                 // Kept even when OnStartup is missing; OnShutdown still checks _realApp before
                 // calling.
-                _onShutdown = onShutdown;
+                _onShutdown = appType.GetMethod("OnShutdown",
+                    new[] { typeof(Autodesk.Revit.UI.UIControlledApplication) });
 
                 if (onStartup == null)
                 {
@@ -259,9 +258,9 @@ namespace Telveren.Revit.Loader
                 }
 
                 // Only the payload's top folder is probed for non-satellite assemblies.
-                string thisDir = Path.Combine(activeDir, simple + ".dll");
-                if (!File.Exists(thisDir)) return null;
-                var candidateVersion = SafeVersion(thisDir);
+                string candidatePath = Path.Combine(activeDir, simple + ".dll");
+                if (!File.Exists(candidatePath)) return null;
+                var candidateVersion = SafeVersion(candidatePath);
                 // Known requester accepts equal or newer; unknown requester needs an exact match.
                 var versionDecision = string.IsNullOrWhiteSpace(requesterLocation)
                     ? AssemblyBindPolicy.MayServeExactVersion(asmName.Version, candidateVersion)
@@ -272,7 +271,7 @@ namespace Telveren.Revit.Loader
                     return null;
                 }
                 // Loading from here can raise nested resolve events; each passes the same policy.
-                return System.Reflection.Assembly.LoadFrom(thisDir);
+                return System.Reflection.Assembly.LoadFrom(candidatePath);
             }
             catch { }
             return null;
