@@ -10,11 +10,11 @@ using System.Runtime.Loader;
 /// </summary>
 internal class IslandContext : AssemblyLoadContext
 {
-    private readonly AssemblyDependencyResolver _r;
+    private readonly AssemblyDependencyResolver _resolver;
     private readonly string _dir;
     public IslandContext(string path) : base("TelverenRoslynIsland", isCollectible: false)
     {
-        _r = new AssemblyDependencyResolver(path);
+        _resolver = new AssemblyDependencyResolver(path);
         _dir = Path.GetDirectoryName(path)!;
     }
     private static readonly string[] Closure = { "System.Collections.Immutable", "System.Reflection.Metadata" };
@@ -31,23 +31,23 @@ internal class IslandContext : AssemblyLoadContext
             // failing.
             if (File.Exists(pinned)) return LoadFromAssemblyPath(pinned);
         }
-        var p = _r.ResolveAssemblyToPath(name);
+        var p = _resolver.ResolveAssemblyToPath(name);
         return p != null ? LoadFromAssemblyPath(p) : null;
     }
 }
 
 internal class Program
 {
-    private static int Main(string[] a)
+    private static int Main(string[] args)
     {
-        var dll = a[0];
+        var dll = args[0];
         var ctx = new IslandContext(dll);
         // Loaded through the context rather than Assembly.LoadFrom, so the compiler's own
         // dependencies resolve through Load above.
         var asm = ctx.LoadFromAssemblyPath(dll);
-        var rt = asm.GetType("JaltaVel.RoslynIsland")!;
-        var compile = rt.GetMethod("Compile")!;
-        var version = rt.GetMethod("LoadedVersion")!;
+        var islandType = asm.GetType("JaltaVel.RoslynIsland")!;
+        var compile = islandType.GetMethod("Compile")!;
+        var version = islandType.GetMethod("LoadedVersion")!;
 
         Console.WriteLine("Roslyn внутри острова: " + version.Invoke(null, null));
 

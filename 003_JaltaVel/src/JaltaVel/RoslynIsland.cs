@@ -93,12 +93,12 @@ namespace JaltaVel
 
         private static string Format(Diagnostic d)
         {
-            var ls = d.Location.GetLineSpan();
+            var lineSpan = d.Location.GetLineSpan();
             // Output is "id|line|column|message" with one-based positions, so position (0,0)
             // prints as 1|1.
             return string.Join("|", d.Id,
-                (ls.StartLinePosition.Line + 1).ToString(),
-                (ls.StartLinePosition.Character + 1).ToString(),
+                (lineSpan.StartLinePosition.Line + 1).ToString(),
+                (lineSpan.StartLinePosition.Character + 1).ToString(),
                 d.GetMessage());
         }
     }
