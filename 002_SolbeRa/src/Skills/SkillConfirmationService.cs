@@ -37,10 +37,7 @@ public sealed class SkillConfirmationService : ISkillConfirmationService
             if (parentHwnd != IntPtr.Zero)
             {
                 // Setting the native owner keeps the modal dialog above the host window.
-                var helper = new System.Windows.Interop.WindowInteropHelper(dialog)
-                {
-                    Owner = parentHwnd,
-                };
+                new System.Windows.Interop.WindowInteropHelper(dialog).Owner = parentHwnd;
             }
             dialog.ShowDialog();
         }
