@@ -47,19 +47,19 @@ internal static class AddinManifestReader
                 var doc = XDocument.Load(file);
                 // A single manifest may declare several AddIn elements; each one becomes its own
                 // entry.
-                foreach (var add in doc.Descendants("AddIn"))
+                foreach (var addIn in doc.Descendants("AddIn"))
                 {
-                    var assembly = Val(add, "Assembly");
+                    var assembly = Val(addIn, "Assembly");
                     entries.Add(new Dictionary<string, object?>
                     {
                         ["scope"] = scope,
                         ["manifest"] = Path.GetFileName(file),
-                        ["name"] = Val(add, "Name") ?? Val(add, "Text"),
-                        ["vendor"] = Val(add, "VendorId"),
-                        ["vendor_description"] = Val(add, "VendorDescription"),
-                        ["type"] = add.Attribute("Type")?.Value,
-                        ["add_in_id"] = Val(add, "AddInId"),
-                        ["full_class_name"] = Val(add, "FullClassName"),
+                        ["name"] = Val(addIn, "Name") ?? Val(addIn, "Text"),
+                        ["vendor"] = Val(addIn, "VendorId"),
+                        ["vendor_description"] = Val(addIn, "VendorDescription"),
+                        ["type"] = addIn.Attribute("Type")?.Value,
+                        ["add_in_id"] = Val(addIn, "AddInId"),
+                        ["full_class_name"] = Val(addIn, "FullClassName"),
                         ["assembly"] = assembly,
                         ["is_cyretec"] = IsOurs(assembly),
                     });

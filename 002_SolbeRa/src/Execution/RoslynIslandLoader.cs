@@ -104,15 +104,15 @@ namespace SolbeRa.Execution
             // Outs are cleared first so every false return hands the caller nulls, never stale
             // data.
             assembly = null; errors = null;
-            var m = Resolve();
-            if (m == null) return false;
+            var compile = Resolve();
+            if (compile == null) return false;
             try
             {
                 var refs = new List<string>(referencePaths ?? Array.Empty<string>());
                 // The island returns object[] { byte[] assembly, string[] diagnostics }; a missing
                 // or shorter array yields a null assembly and no errors, still counted as a
                 // verdict.
-                var pair = m.Invoke(null, new object[] { wrappedCode, refs.ToArray() }) as object[];
+                var pair = compile.Invoke(null, new object[] { wrappedCode, refs.ToArray() }) as object[];
                 assembly = pair != null && pair.Length > 0 ? pair[0] as byte[] : null;
                 var lines = pair != null && pair.Length > 1 ? pair[1] as string[] : null;
                 errors = new List<string>();
@@ -165,10 +165,10 @@ namespace SolbeRa.Execution
                     // The island itself is loaded through its own context so its references route
                     // through IslandContext.Load rather than the default context.
                     var asm = ctx.LoadFromAssemblyPath(path);
-                    var t = asm.GetType(IslandType, false);
-                    if (t == null) { _why = "в сборке острова нет типа " + IslandType; Log("island assembly has no " + IslandType); return null; }
-                    _compile = t.GetMethod("Compile", BindingFlags.Public | BindingFlags.Static);
-                    _version = t.GetMethod("LoadedVersion", BindingFlags.Public | BindingFlags.Static);
+                    var islandType = asm.GetType(IslandType, false);
+                    if (islandType == null) { _why = "в сборке острова нет типа " + IslandType; Log("island assembly has no " + IslandType); return null; }
+                    _compile = islandType.GetMethod("Compile", BindingFlags.Public | BindingFlags.Static);
+                    _version = islandType.GetMethod("LoadedVersion", BindingFlags.Public | BindingFlags.Static);
                     // LoadedVersion is optional; only a missing Compile marks the island
                     // unavailable.
                     Available = _compile != null;

@@ -4,8 +4,7 @@ using System.Text.Json.Serialization;
 namespace SolbeRa.IFC.Common
 {
     /// <summary>
-    /// No converter entry is shown for "set_coordinate" handling here; this class answers the
-    /// "assign_mssk_code" tag.
+    /// Answers the "assign_mssk_code" tag.
     /// </summary>
     public sealed class AssignMsskCodeCommand : FixCommand
     {

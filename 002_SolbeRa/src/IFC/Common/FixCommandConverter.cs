@@ -50,7 +50,7 @@ namespace SolbeRa.IFC.Common
         {
             // Serializing through the runtime type keeps subclass fields and the "command" tag;
             // serializing as FixCommand would re-enter this converter.
-            JsonSerializer.Serialize(writer, (object)value, value.GetType(), options);
+            JsonSerializer.Serialize(writer, value, value.GetType(), options);
         }
     }
 }

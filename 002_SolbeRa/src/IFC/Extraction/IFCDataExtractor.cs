@@ -234,14 +234,14 @@ public sealed class IFCDataExtractor
 
             // IFC class — IFC_EXPORT_ELEMENT_AS
             var ifcAs = el.get_Parameter(
-                (BuiltInParameter)(-1019014)); // IFC_EXPORT_ELEMENT_AS
+                BuiltInParameter.IFC_EXPORT_ELEMENT_AS);
             // Only a present value is copied, so an unset export class leaves IfcClass at its
             // default.
             if (ifcAs?.HasValue == true)
                 snap.IfcClass = ifcAs.AsString() ?? string.Empty;
 
             // Russian custom parameters — by name
-            snap.RusParameters = CapturRusParameters(el);
+            snap.RusParameters = CaptureRusParameters(el);
 
             // BuiltIn parameters
             snap.BuiltInParameters = CaptureBuiltIns(el);
@@ -262,7 +262,7 @@ public sealed class IFCDataExtractor
     /// <summary>
     /// Reads known Russian parameters using LookupParameter.
     /// </summary>
-    private Dictionary<string, string?> CapturRusParameters(Element el)
+    private Dictionary<string, string?> CaptureRusParameters(Element el)
     {
         var result = new Dictionary<string, string?>();
 

@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB;
 
 public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
-/// <summary>The built-in parameters this repository reads; IFC_EXPORT_ELEMENT_AS keeps the id its callers cast.</summary>
+/// <summary>The built-in parameters this repository reads.</summary>
 public enum BuiltInParameter
 {
     INVALID = -1,
