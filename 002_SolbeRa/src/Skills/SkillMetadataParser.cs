@@ -197,8 +197,7 @@ public static class SkillMetadataParser
             {
                 // Extra entries are normalized the same way and stripped of leading slashes, so
                 // "/Stop" and "stop" block the same trigger.
-                var rn = NfcLower(r).TrimStart('/');
-                reserved.Add(rn);
+                reserved.Add(NfcLower(r).TrimStart('/'));
             }
         }
         if (reserved.Contains(normalized))

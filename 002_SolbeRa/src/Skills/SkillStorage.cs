@@ -150,7 +150,7 @@ public sealed class SkillStorage
                         continue;
                     }
                     var info = new FileInfo(file);
-                    if (info.Length > 131_072)
+                    if (info.Length > SkillMetadataParser.MaxFileBytes)
                     {
                         result.Errors.Add("file_too_large: " + RelativePath(file));
                         continue;
@@ -235,7 +235,7 @@ public sealed class SkillStorage
             }
             var entry = kv.Value[0];
             var entryBytes = EstimateIndexEntryBytes(entry);
-            if (result.Skills.Count >= 500)
+            if (result.Skills.Count >= SkillMetadataParser.MaxPermanentSkills)
             {
                 result.Errors.Add("index_truncated: max permanent skills exceeded");
                 break;
@@ -243,7 +243,7 @@ public sealed class SkillStorage
             // Example: with 524,200 bytes already counted, an entry estimated at 100 bytes would
             // reach 524,300, which is over 524,288 (512 KiB), so listing stops there and later
             // entries are dropped.
-            if (totalBytes + entryBytes > 524_288)
+            if (totalBytes + entryBytes > SkillMetadataParser.MaxMetadataIndexBytes)
             {
                 result.Errors.Add("index_truncated: max metadata index bytes exceeded");
                 break;
@@ -373,7 +373,7 @@ public sealed class SkillStorage
         var existing = TryGetIdempotent(idempotencyKey);
         if (existing != null) return existing;
 
-        if (Encoding.UTF8.GetByteCount(source) > 131_072)
+        if (Encoding.UTF8.GetByteCount(source) > SkillMetadataParser.MaxFileBytes)
             throw new SkillStorageException("SKILL_LIMIT_EXCEEDED", "source exceeds max file size");
 
         // With no draftId supplied, a GUID in N form (32 hex characters) is used, which passes
@@ -437,7 +437,7 @@ public sealed class SkillStorage
         var cat = SkillMetadataParser.NormalizeCategory(category);
         if (!cat.Ok || cat.Normalized is null) throw new SkillStorageException("SKILL_VALIDATION_FAILED", "invalid category: " + cat.Error);
 
-        if (Encoding.UTF8.GetByteCount(finalCode) > 131_072)
+        if (Encoding.UTF8.GetByteCount(finalCode) > SkillMetadataParser.MaxFileBytes)
             throw new SkillStorageException("SKILL_LIMIT_EXCEEDED", "final_code exceeds max file size");
 
         var target = PathForPermanent(cat.Normalized!, trig.Normalized!);
@@ -514,7 +514,7 @@ public sealed class SkillStorage
         var dup = TryGetIdempotent(idempotencyKey);
         if (dup != null) return dup;
 
-        if (Encoding.UTF8.GetByteCount(finalCode) > 131_072)
+        if (Encoding.UTF8.GetByteCount(finalCode) > SkillMetadataParser.MaxFileBytes)
             throw new SkillStorageException("SKILL_LIMIT_EXCEEDED", "final_code exceeds max file size");
 
         lock (_sync)
