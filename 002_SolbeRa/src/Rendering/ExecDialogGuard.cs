@@ -106,7 +106,7 @@ namespace SolbeRa.Rendering
                 bool cancelled = false;
                 try
                 {
-                    if (e is Autodesk.Revit.UI.Events.TaskDialogShowingEventArgs) result = 2; // Cancel
+                    if (e is Autodesk.Revit.UI.Events.TaskDialogShowingEventArgs) result = (int)TaskDialogResult.Cancel;
                     // OverrideResult returns false when the code is not accepted; the dialog then
                     // falls through to the auto-dismiss path below.
                     cancelled = e.OverrideResult(result);
@@ -197,7 +197,6 @@ namespace SolbeRa.Rendering
                 else BridgeLog.Warn("dialog", logMsg);
             }
             catch { }
-            var id = report.DialogId; var d = report.Disposition;
             try
             {
                 // The per-user file lives under Documents/CYRETEC/logs; the directory is created
@@ -207,7 +206,7 @@ namespace SolbeRa.Rendering
                 System.IO.Directory.CreateDirectory(dir);
                 System.IO.File.AppendAllText(
                     System.IO.Path.Combine(dir, "dialog_guard.log"),
-                    DateTime.Now.ToString("o") + "\t" + d + "\tid=" + id + "\tresult=" + result + "\n");
+                    DateTime.Now.ToString("o") + "\t" + report.Disposition + "\tid=" + report.DialogId + "\tresult=" + result + "\n");
             }
             catch { /* diagnostics only */ }
         }

@@ -14,7 +14,7 @@ public sealed class ExecutionEvidence
     public string SchemaVersion { get; set; } = CurrentSchema;
 
     [JsonPropertyName("invocation")]
-    public string Invocation { get; set; } = "not_started";
+    public string Invocation { get; set; } = ExecutionInvocations.NotStarted;
 
     [JsonPropertyName("started")]
     public bool Started { get; set; }
@@ -35,13 +35,13 @@ public sealed class ExecutionEvidence
     internal static ExecutionEvidence Returned() => new()
     {
         Started = true,
-        Invocation = "returned",
+        Invocation = ExecutionInvocations.Returned,
     };
 
     internal static ExecutionEvidence Threw() => new()
     {
         Started = true,
-        Invocation = "threw",
+        Invocation = ExecutionInvocations.Threw,
     };
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class ExecutionEvidence
     internal static ExecutionEvidence Rejected(string reason) => new()
     {
         Started = false,
-        Invocation = "not_started",
+        Invocation = ExecutionInvocations.NotStarted,
         PreconditionFailure = reason,
     };
 }

@@ -249,12 +249,10 @@ public sealed class UIUpdateService
         // the full ceiling.
         var work = handle.Task;
         using var deadline = new CancellationTokenSource();
-        Task elapsed;
-        Task winner;
-        elapsed = Task.Delay(timeoutMs, deadline.Token);
+        var elapsed = Task.Delay(timeoutMs, deadline.Token);
         // Ожидание вторым делом после задачи: если ответ пришёл
         // одновременно с истечением потолка, он есть.
-        winner = await Task.WhenAny(work, elapsed).ConfigureAwait(false);
+        var winner = await Task.WhenAny(work, elapsed).ConfigureAwait(false);
         // Reached when the ceiling elapsed first. The started flag is read before the cancel
         // attempt so the message and the late handoff reflect whether Revit had already taken the
         // work.
